@@ -15,7 +15,7 @@ namespace ZhkhApp
         private Label lblStatus;
         private Label lblTitle;
 
-        private string connectionString = "Host=db.example;Port=5432;Database=dbwork;Username=app_user;Password=YOUR_DB_PASSWORD;SSL Mode=Disable;";
+        private string connectionString = Properties.Settings.Default.ConnectionString;
         private bool isPasswordVisible = false;
         private System.ComponentModel.IContainer components = null;
 

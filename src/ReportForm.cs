@@ -289,7 +289,6 @@ namespace ZhkhApp
             dgvDebt.Dock = DockStyle.Fill;
             dgvDebt.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             dgvDebt.ReadOnly = true; 
-            tabDebt.Controls.Add(dgvDebt);
             
             tabDebt.Controls.Add(lblTotalDebt);
             lblTotalDebt.Location = new Point(10, 440);
@@ -301,6 +300,7 @@ namespace ZhkhApp
             btnRefreshDebt.Size = new Size(120, 30);
             btnRefreshDebt.Click += BtnRefreshDebt_Click;
             tabDebt.Controls.Add(btnRefreshDebt);
+            tabDebt.Controls.Add(dgvDebt);
             
             // ============================================
             // Вкладка 2: История платежей
@@ -309,13 +309,13 @@ namespace ZhkhApp
             dgvPayments.Dock = DockStyle.Fill;
             dgvPayments.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             dgvPayments.ReadOnly = true; 
-            tabPayments.Controls.Add(dgvPayments);
             
             btnRefreshPayments.Text = "Обновить";
             btnRefreshPayments.Location = new Point(800, 440);
             btnRefreshPayments.Size = new Size(120, 30);
             btnRefreshPayments.Click += BtnRefreshPayments_Click;
             tabPayments.Controls.Add(btnRefreshPayments);
+            tabPayments.Controls.Add(dgvPayments);
             
             // ============================================
             // Вкладка 3: Квитанции за период
@@ -324,12 +324,12 @@ namespace ZhkhApp
             dgvReceipts.Dock = DockStyle.Fill;
             dgvReceipts.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             dgvReceipts.ReadOnly = true;
-            tabReceipts.Controls.Add(dgvReceipts);
             
             tabReceipts.Controls.Add(lblSummary);
             tabReceipts.Controls.Add(dtpStartDate);
             tabReceipts.Controls.Add(dtpEndDate);
             tabReceipts.Controls.Add(btnGenerateReport);
+            tabReceipts.Controls.Add(dgvReceipts);
             
             dtpStartDate.Location = new Point(10, 10);
             dtpStartDate.Size = new Size(120, 25);
