@@ -69,11 +69,16 @@ CREATE TABLE operation_log (
     change_date timestamp NOT NULL DEFAULT now()
 );
 
+-- Имя человека «фамилия имя отчество»: одно для входа, квитанций и платежей
+CREATE FUNCTION person_full_name(p persons) RETURNS text AS $$
+    SELECT concat_ws(' ', p.last_name, p.first_name, NULLIF(p.middle_name, ''))
+$$ LANGUAGE sql;
+
 -- Вход: строка (user_id, role_name, full_name), если имя и MD5 пароля совпали
 CREATE FUNCTION authenticate_user(p_username text, p_password text)
 RETURNS TABLE (user_id integer, role_name text, full_name text) AS $$
     SELECT u.user_id, r.role_name,
-           COALESCE(NULLIF(concat_ws(' ', p.last_name, p.first_name, NULLIF(p.middle_name, '')), ''), u.username)
+           COALESCE(NULLIF(person_full_name(p), ''), u.username)
     FROM users u
     JOIN roles r ON r.role_id = u.role_id
     LEFT JOIN persons p ON p.person_id = u.person_id
@@ -142,7 +147,7 @@ SELECT r.receipt_id, a.apt_number,
        r.period_month, r.period_year, r.total_sum, r.penalty,
        r.total_sum + r.penalty AS total_with_penalty,
        r.status, r.remaining_amount,
-       concat_ws(' ', p.last_name, p.first_name, NULLIF(p.middle_name, '')) AS debtor_name
+       person_full_name(p) AS debtor_name
 FROM receipts r
 JOIN apartments a ON a.apartment_id = r.apartment_id
 LEFT JOIN addresses ad ON ad.address_id = a.address_id
@@ -165,7 +170,7 @@ CROSS JOIN LATERAL (
 
 CREATE VIEW v_payment_history AS
 SELECT pm.payment_id, a.apt_number,
-       concat_ws(' ', p.last_name, p.first_name, NULLIF(p.middle_name, '')) AS payer_name,
+       person_full_name(p) AS payer_name,
        r.period_month, r.period_year, pm.payment_date, pm.amount, pm.payment_method
 FROM payments pm
 JOIN receipts r ON r.receipt_id = pm.receipt_id
