@@ -1,5 +1,8 @@
 -- База данных ZhkhApp (PostgreSQL). Загружается db/setup.sh.
 
+-- crypt и gen_salt для паролей
+CREATE EXTENSION pgcrypto;
+
 CREATE TABLE roles (
     role_id   serial PRIMARY KEY,
     role_name text NOT NULL UNIQUE
@@ -74,7 +77,7 @@ CREATE FUNCTION person_full_name(p persons) RETURNS text AS $$
     SELECT concat_ws(' ', p.last_name, p.first_name, NULLIF(p.middle_name, ''))
 $$ LANGUAGE sql;
 
--- Вход: строка (user_id, role_name, full_name), если имя и MD5 пароля совпали
+-- Вход: строка (user_id, role_name, full_name), если имя и пароль (bcrypt с солью) совпали
 CREATE FUNCTION authenticate_user(p_username text, p_password text)
 RETURNS TABLE (user_id integer, role_name text, full_name text) AS $$
     SELECT u.user_id, r.role_name,
@@ -82,7 +85,7 @@ RETURNS TABLE (user_id integer, role_name text, full_name text) AS $$
     FROM users u
     JOIN roles r ON r.role_id = u.role_id
     LEFT JOIN persons p ON p.person_id = u.person_id
-    WHERE u.username = p_username AND u.password_hash = MD5(p_password)
+    WHERE u.username = p_username AND u.password_hash = crypt(p_password, u.password_hash)
 $$ LANGUAGE sql;
 
 -- Остаток и статус квитанции: сумма с пени за вычетом её платежей
@@ -180,7 +183,7 @@ LEFT JOIN persons p ON p.person_id = r.issued_to_person_id;
 INSERT INTO roles (role_name) VALUES ('admin'), ('operator'), ('resident');
 
 INSERT INTO users (username, password_hash, role_id)
-SELECT 'admin', MD5('admin123'), role_id FROM roles WHERE role_name = 'admin';
+SELECT 'admin', crypt('admin123', gen_salt('bf')), role_id FROM roles WHERE role_name = 'admin';
 
 INSERT INTO streets (street_name) VALUES ('ул. Ленина'), ('ул. Садовая');
 

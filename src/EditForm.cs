@@ -379,14 +379,14 @@ namespace ZhkhApp
                             }
                             else
                             {
-                                cmd.CommandText = "UPDATE users SET username=@u, password_hash=MD5(@p), role_id=@r, person_id=@per WHERE user_id=@id";
+                                cmd.CommandText = "UPDATE users SET username=@u, password_hash=crypt(@p, gen_salt('bf')), role_id=@r, person_id=@per WHERE user_id=@id";
                                 cmd.Parameters.AddWithValue("@p", txtPassword.Text);
                             }
                             cmd.Parameters.AddWithValue("@id", editId.Value);
                         }
                         else
                         {
-                            cmd.CommandText = "INSERT INTO users (username, password_hash, role_id, person_id) VALUES (@u, MD5(@p), @r, @per)";
+                            cmd.CommandText = "INSERT INTO users (username, password_hash, role_id, person_id) VALUES (@u, crypt(@p, gen_salt('bf')), @r, @per)";
                             cmd.Parameters.AddWithValue("@p", txtPassword.Text);
                         }
                         cmd.Parameters.AddWithValue("@u", txtUsername.Text);

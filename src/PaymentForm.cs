@@ -115,11 +115,12 @@ namespace ZhkhApp
         private void TxtCardNumber_TextChanged(object sender, EventArgs e)
         {
             string text = txtCardNumber.Text.Replace(" ", "");
-            if (text.Length >= 4)
+            int digitsBeforeCaret = txtCardNumber.Text.Substring(0, txtCardNumber.SelectionStart).Replace(" ", "").Length;
+            if (text.Length > 4)
             {
-                if (text.Length >= 8)
+                if (text.Length > 8)
                 {
-                    if (text.Length >= 12)
+                    if (text.Length > 12)
                         txtCardNumber.Text = text.Substring(0, 4) + " " + text.Substring(4, 4) + " " +
                                              text.Substring(8, 4) + " " + text.Substring(12);
                     else
@@ -129,7 +130,7 @@ namespace ZhkhApp
                 else
                     txtCardNumber.Text = text.Substring(0, 4) + " " + text.Substring(4);
 
-                txtCardNumber.SelectionStart = txtCardNumber.Text.Length;
+                txtCardNumber.SelectionStart = digitsBeforeCaret + Math.Min((digitsBeforeCaret - 1) / 4, 3);
             }
         }
 

@@ -110,7 +110,7 @@ namespace ZhkhApp
                     SELECT receipt_id, apt_number, full_address, period_month, period_year,
                            total_sum, penalty, total_with_penalty, status, remaining_amount
                     FROM v_receipts_full
-                    WHERE period_year BETWEEN @startYear AND @endYear
+                    WHERE period_year * 12 + period_month BETWEEN @startPeriod AND @endPeriod
                     ORDER BY period_year DESC, period_month DESC";
 
                 using (NpgsqlConnection conn = new NpgsqlConnection(MainForm.ConnectionString))
@@ -119,8 +119,8 @@ namespace ZhkhApp
 
                     using (NpgsqlDataAdapter adapter = new NpgsqlDataAdapter(query, conn))
                     {
-                        adapter.SelectCommand.Parameters.AddWithValue("@startYear", startDate.Year);
-                        adapter.SelectCommand.Parameters.AddWithValue("@endYear", endDate.Year);
+                        adapter.SelectCommand.Parameters.AddWithValue("@startPeriod", startDate.Year * 12 + startDate.Month);
+                        adapter.SelectCommand.Parameters.AddWithValue("@endPeriod", endDate.Year * 12 + endDate.Month);
 
                         DataTable dt = new DataTable();
                         adapter.Fill(dt);

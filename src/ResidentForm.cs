@@ -40,7 +40,9 @@ namespace ZhkhApp
                     SELECT receipt_id, apt_number, period_month, period_year, 
                            total_sum, penalty, total_with_penalty, status, remaining_amount AS debt
                     FROM v_receipts_full
-                    WHERE debtor_name ILIKE '%' || @userName || '%'
+                    WHERE receipt_id IN (SELECT r.receipt_id FROM receipts r
+                                         JOIN users u ON u.person_id = r.issued_to_person_id
+                                         WHERE u.user_id = @userId)
                     ORDER BY period_year DESC, period_month DESC";
 
                 using (NpgsqlConnection conn = new NpgsqlConnection(MainForm.ConnectionString))
@@ -49,7 +51,7 @@ namespace ZhkhApp
 
                     using (NpgsqlDataAdapter adapter = new NpgsqlDataAdapter(query, conn))
                     {
-                        adapter.SelectCommand.Parameters.AddWithValue("@userName", MainForm.CurrentUserFullName);
+                        adapter.SelectCommand.Parameters.AddWithValue("@userId", userId);
                         DataTable dt = new DataTable();
                         adapter.Fill(dt);
                         dgvReceipts.DataSource = dt;

@@ -70,6 +70,10 @@ namespace ZhkhApp.Tests
             Assert.Equal(DialogResult.OK, TestData.Login(username + "z", "secret").DialogResult);
             Assert.Equal("resident", MainForm.CurrentRole);
             Assert.Equal(lastName + " Павел", MainForm.CurrentUserFullName);
+
+            Save("users", Last("users", "user_id"), f => Text(f, "txtPassword", "secret2"));
+            Assert.StartsWith("$2a$", (string)TestData.Scalar("SELECT password_hash FROM users WHERE username = @p0", username + "z"));
+            Assert.Equal(DialogResult.OK, TestData.Login(username + "z", "secret2").DialogResult);
         }
     }
 }

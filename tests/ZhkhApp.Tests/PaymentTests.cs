@@ -38,6 +38,22 @@ namespace ZhkhApp.Tests
             Assert.Equal("700.00 Частично оплачена", State(receipt));
         }
 
+        [Fact]
+        public void CardNumberSpacingLetsDigitsBeDeletedAndKeepsTheCaret()
+        {
+            var form = new PaymentForm(NewReceipt(), 1000m, MainForm.CurrentUserId);
+            form.Show();
+            var card = TestData.Field<TextBox>(form, "txtCardNumber");
+            card.Text = "1234";
+            Assert.Equal("1234", card.Text);
+            card.Text = "1234 5678";
+            card.Select(2, 0);
+            card.SelectedText = "9";
+            Assert.Equal("1293 4567 8", card.Text);
+            Assert.Equal(3, card.SelectionStart);
+            form.Dispose();
+        }
+
         [Theory]
         [InlineData(1, "1000.01", "", "Сумма оплаты не может превышать остаток задолженности!")]
         [InlineData(0, "100", "427612341234123", "Введите корректный номер карты (16 цифр)!")]

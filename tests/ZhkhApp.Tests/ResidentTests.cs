@@ -10,13 +10,14 @@ namespace ZhkhApp.Tests
         [Fact]
         public void ResidentSeesOwnReceiptsDebtAndPenalty()
         {
-            int person = TestData.Person(TestData.Unique("Жилец"));
+            string lastName = TestData.Unique("Жилец");
+            int person = TestData.Person(lastName);
             int apartment = TestData.Apartment("12");
             int overdue = TestData.Receipt(apartment, person, 1, 2025, 1000m);
             int paid = TestData.Receipt(apartment, person, 2, 2025, 400m);
             TestData.Scalar("INSERT INTO payments (receipt_id, amount, payment_method) VALUES (@p0, 400, 'Наличные (в кассе)')", paid);
             int notDue = TestData.Receipt(apartment, person, DateTime.Today.Month, DateTime.Today.Year, 250m);
-            TestData.Receipt(apartment, TestData.Person(TestData.Unique("Сосед")), 1, 2025, 700m);
+            TestData.Receipt(apartment, TestData.Person(lastName), 1, 2025, 700m);
             string username = TestData.Unique("resident");
             TestData.User(username, "pass", "resident", person);
             Assert.Equal(DialogResult.OK, TestData.Login(username, "pass").DialogResult);

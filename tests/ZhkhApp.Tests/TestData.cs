@@ -67,7 +67,7 @@ namespace ZhkhApp.Tests
             apartmentId, month, year, sum, personId));
 
         public static void User(string username, string password, string role, int? personId) => Scalar(
-            "INSERT INTO users (username, password_hash, role_id, person_id) SELECT @p0, MD5(@p1), role_id, @p3 FROM roles WHERE role_name = @p2",
+            "INSERT INTO users (username, password_hash, role_id, person_id) SELECT @p0, crypt(@p1, gen_salt('bf')), role_id, @p3 FROM roles WHERE role_name = @p2",
             username, password, role, (object)personId ?? DBNull.Value);
     }
 }
