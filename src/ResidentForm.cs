@@ -25,7 +25,6 @@ namespace ZhkhApp
             InitializeComponent();
             this.userId = MainForm.CurrentUserId;
             
-            // ДАННЫЕ ПОДГРУЖАЮТСЯ ИЗ view, БЕЗ СОЗДАНИЯ ДУБЛИРУЮЩИХ ТАБЛИЦ
             LoadReceipts();
             CalculateTotalDebt();
             DisplayUserInfo();
